@@ -24,7 +24,8 @@ internal sealed class LauncherWindow : Form {
                 Environment.SpecialFolder.LocalApplicationData);
             string settingsRoot = Path.Combine(local, "Bit City Launcher");
             GameInstaller installer = new GameInstaller(
-                new Uri("https://updates.example/windows/"), settingsRoot);
+                new Uri(Environment.GetEnvironmentVariable("BITCITY_UPDATE_SERVER") ??
+                    "https://updates.example/windows/"), settingsRoot);
             Application.Run(new LauncherWindow(installer, settingsRoot));
         }
     }
@@ -196,7 +197,7 @@ internal sealed class LauncherWindow : Form {
         if (IsDisposed) {
             return;
         }
-        SetStatus(update.Phase == GameInstaller.UpdatePhase.Download
+        SetStatus(update.Phase == GameInstaller.UpdatePhase.Downloading
                 ? LauncherText.Downloading
                 : LauncherText.Installing,
             update.Version);

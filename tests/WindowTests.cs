@@ -110,8 +110,8 @@ public class WindowTests {
 
             play.PerformClick();
             Assert.True(window.IsDisposed);
-            string executable = new GameInstaller(server.Address, root).GamePath(
-                new GameInstaller(server.Address, root).ReadInstalled());
+            GameInstaller installer = new GameInstaller(server.Address, root);
+            string executable = installer.GamePath(installer.ReadInstalled());
             int started = Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(name => name.All(char.IsDigit))
                 .Select(int.Parse).Single(pid => Read("/proc/" + pid + "/cmdline").Contains(executable));
             using (Process readlink = Process.Start(new ProcessStartInfo("readlink", "/proc/" + started + "/cwd") {

@@ -83,10 +83,10 @@ sealed class UpdateServer : IDisposable {
     internal readonly string Folder;
 
     internal UpdateServer(string version) {
-        string script = AppDomain.CurrentDomain.BaseDirectory;
-        while (!File.Exists(Path.Combine(script, "stubs", "update-server"))) script = Path.GetDirectoryName(script);
+        string script = Path.Combine("stubs", "update-server"), project = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(project, script))) project = Path.GetDirectoryName(project);
         process = Process.Start(new ProcessStartInfo("python3",
-            "\"" + Path.Combine(script, "stubs", "update-server") + "\" " + version + " " + Helpers.FreePort()) {
+            "\"" + Path.Combine(project, script) + "\" " + version + " " + Helpers.FreePort()) {
             UseShellExecute = false, RedirectStandardOutput = true
         });
         // The server prints one line once it listens: "Serving Bit City V from FOLDER on ADDRESS".

@@ -77,7 +77,7 @@ internal sealed class GameInstaller
     internal Installation ReadInstalled() {
         try {
             // A record larger than 64 KiB is not parsed and is treated as no installation.
-            if(!File.Exists(CurrentPath) || new FileInfo(CurrentPath).Length>65536L) return null;
+            if(!File.Exists(CurrentPath) || new FileInfo(CurrentPath).Length>ReleasePackage.MaxJson) return null;
             Installation installed=ReleasePackage.Parse<Installation>(File.ReadAllText(CurrentPath));
             // The Id must be exactly 32 hex digits ("N" format), which keeps separators and ".."
             // out of the path built by GamePath.
@@ -145,7 +145,7 @@ internal sealed class GameInstaller
     /// At most 65537 characters are read, one more than 64 KiB, so an oversized manifest reaches
     /// Release.Read truncated rather than unbounded.
     /// </summary>
-    private Release FetchRelease() { using(WebResponse response=fetch("latest.json")) using(StreamReader reader=new StreamReader(response.GetResponseStream(),Encoding.UTF8)) { char[] text=new char[65537]; int length=reader.ReadBlock(text,0,text.Length); return Release.Read(new string(text,0,length)); } }
+    private Release FetchRelease() { using(WebResponse response=fetch("latest.json")) using(StreamReader reader=new StreamReader(response.GetResponseStream(),Encoding.UTF8)) { char[] text=new char[ReleasePackage.MaxJson+1]; int length=reader.ReadBlock(text,0,text.Length); return Release.Read(new string(text,0,length)); } }
     /// <summary>
     /// With redirects disabled, a 3xx response comes back here instead of throwing, and any status
     /// other than 200 becomes an IOException. Cache-Control no-cache asks intermediaries for a

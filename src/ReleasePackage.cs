@@ -26,7 +26,7 @@ internal static class ReleasePackage {
     /// list so it can be extracted, but Verify rejects it as a manifest entry.
     /// </summary>
     private static readonly string[] Allowed = Required
-        .Concat(new[] { "BitCitySaveVerifier.exe", "build-manifest.json" })
+        .Concat(new[] { "BitCitySaveVerifier.exe", Manifest })
         .ToArray();
 
     /// <summary>

@@ -73,7 +73,7 @@ internal sealed class GameInstaller
     private readonly string root; private readonly Func<string,WebResponse> fetch;
     internal GameInstaller(string root,Func<string,WebResponse> fetch) { this.root=root; this.fetch=fetch; }
     internal GameInstaller(Uri server,string root) : this(root,path=>OpenHttp(new Uri(server,path))) { }
-    internal string GamePath(Installation installation) { return Path.Combine(root,"players",installation.Id,"BitCity.exe"); }
+    internal string GamePath(Installation installation) { return Path.Combine(root,"players",installation.Id,ReleasePackage.Executable); }
     internal Installation ReadInstalled() {
         try {
             // A record larger than 64 KiB is not parsed and is treated as no installation.

@@ -46,13 +46,13 @@ static class LauncherLanguage
         return systemLanguage.TwoLetterISOLanguageName=="de"?"de":"en";
     }
     internal static bool Remember(string root,string language) {
-        if(language!="en"&&language!="de") return false; string reference=Path.Combine(root,"language.txt");
+        if(language!="en"&&language!="de") return false; string preference=Path.Combine(root,"language.txt");
         // A unique temporary name keeps concurrent writers from clobbering each other's
         // half-written file.
-        string next=reference+"."+Guid.NewGuid().ToString("N");
+        string next=preference+"."+Guid.NewGuid().ToString("N");
         try { Directory.CreateDirectory(root); File.WriteAllText(next,language,Encoding.ASCII);
               // Replace swaps an existing preference in one step, and Move handles the first save.
-              if(File.Exists(reference))File.Replace(next,reference,null); else File.Move(next,reference); return true;
+              if(File.Exists(preference))File.Replace(next,preference,null); else File.Move(next,preference); return true;
         } catch(IOException) { return false; } catch(UnauthorizedAccessException) { return false; }
         finally { try{File.Delete(next);}catch(IOException){}catch(UnauthorizedAccessException){} }
     }
